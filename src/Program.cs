@@ -19,7 +19,7 @@ namespace TableFill
             Console.Clear();
 
             // For debug purposes, drop any old data...
-            SqlConnection    dbConnection = new($"Server = sqlhost.example; Database = ep5BAStest; Integrated Security = SSPI; TrustServerCertificate = true");
+            SqlConnection    dbConnection = new(Environment.GetEnvironmentVariable("TABLEFILL_CONNECTION") ?? $"Server = sqlhost.example; Database = ep5BAStest; Integrated Security = SSPI; TrustServerCertificate = true");
                              dbConnection.Open();
             // TRUNCATE empties the whole table and fails if a foreign key references it.
             string           queryString  = "truncate table dbo.ControlEvent;";
