@@ -100,15 +100,11 @@ namespace SqlServer
                 byte   type  = m[at];
                        at   += type == 0xE7 ? 8 : 2;
                 int    size  = type == 0xE7 ? BitConverter.ToUInt16(m, at++) : m[at];
-                long   value = 0;
-                for (int i = size; i > 0; i--)
-                {
-                    value = value << 8 | m[at + i];
-                }
                 parameters.Add((name, type switch
                 {
-                    0x26 => size == 4 ? (object)(int)value : (byte)value,
-                    0x29 => new TimeOnly(value),
+                    0x26 => size == 4 ? (object)BitConverter.ToInt32(m, at + 1) : m[at + 1],
+                    // scale 7: 5 bytes of 100 ns ticks
+                    0x29 => new TimeOnly(BitConverter.ToUInt32(m, at + 1) | (long)m[at + 5] << 32),
                     0x6F => new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(m, at + 1)).AddTicks(BitConverter.ToInt32(m, at + 5) * 100000L / 3),
                     _    => Encoding.Unicode.GetString(m, at + 1, size)
                 }));
