@@ -19,7 +19,7 @@ namespace TableFill
             Console.Clear();
 
             // For debug purposes, drop any old data...
-            SqlConnection    dbConnection = new(Environment.GetEnvironmentVariable("TABLEFILL_CONNECTION") ?? $"Server = sqlhost.example; Database = ep5BAStest; Integrated Security = SSPI; TrustServerCertificate = true");
+            SqlConnection    dbConnection = new(Environment.GetEnvironmentVariable("TABLEFILL_CONNECTION") ?? "Server = sqlhost.example; Database = ep5BAStest; Integrated Security = SSPI; TrustServerCertificate = true");
                              dbConnection.Open();
             // TRUNCATE empties the whole table and fails if a foreign key references it.
             string           queryString  = "truncate table dbo.ControlEvent;";
@@ -27,7 +27,7 @@ namespace TableFill
                              mySqlCommand.ExecuteNonQuery();
 
             // Create a parameterize INSERT command that we can reuse while entering records into the ControlEvents table... 
-            queryString  = $"INSERT INTO dbo.ControlEvent (recipeID, channelNmbr, doDayOfWeek, earlyBound, laterBound, whenEntered, whenEdited, enteredBy, editedBy, digitalValue, notes, status) VALUES(@recipeID, @channelNmbr, @doDayOfWeek, @earlyBound, @laterBound, @whenEntered, @whenEdited, @enteredBy, @editedBy, @digitalValue, @notes, @status)";
+            queryString  = "INSERT INTO dbo.ControlEvent (recipeID, channelNmbr, doDayOfWeek, earlyBound, laterBound, whenEntered, whenEdited, enteredBy, editedBy, digitalValue, notes, status) VALUES(@recipeID, @channelNmbr, @doDayOfWeek, @earlyBound, @laterBound, @whenEntered, @whenEdited, @enteredBy, @editedBy, @digitalValue, @notes, @status)";
             SqlCommand commandInsert = new(queryString, dbConnection);
 
             // Call a helper routine that finishes off the job...
